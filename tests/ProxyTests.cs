@@ -92,14 +92,17 @@ public class ProxyTests : IDisposable
     }
 
     [Fact]
-    public void PrideRioCurbLoadsTheBuiltDllWhenTheTemplateIsGone()
+    public void EachSubassemblyLoadsItsBuiltDllWhenTheTemplateIsGone()
     {
-        Run("PRIDERIOCurb");
+        string[] names = { "LinkWidthSlope", "Link2MarkPoint", "GeneralCurb", "SidewalkWithBlvdFromROW_Metric",
+            "MultILayerLane2MarkPoint", "PRIDERIOCurb", "SidewalkWithBlvdFromROW", "SidewalkWithBoulevard", "LinkSlope2Surface_Metric" };
+        Run(names);
         File.Delete(Template);
 
-        var (exitCode, output, errors) = Run("PRIDERIOCurb");
+        var (exitCode, output, errors) = Run(names);
 
         Assert.True(exitCode == 0, errors);
-        Assert.Contains("PRIDERIOCurb.Draw from 3078a1edf43e482b8451455dfa407a1a.xaml", output);
+        foreach (string name in names)
+            Assert.Contains(name + ".Draw from ", output);
     }
 }

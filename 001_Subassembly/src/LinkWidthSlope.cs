@@ -39,8 +39,8 @@ namespace Subassembly {
                 else
                 {
                     // With an existing DLL but no template there is nothing to rebuild from, so
-                    // the constructor returns before InitializeMethods; every field stays null and
-                    // each pass-through call then throws NullReferenceException.
+                    // the existing DLL is used whatever its age.
+                    InitializeMethods(dllFile);
                     return;
                 }
             }

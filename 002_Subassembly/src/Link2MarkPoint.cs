@@ -28,8 +28,7 @@ namespace Subassembly
           string templateDllFile = Path.Combine(templateDllFileFolfer, "ProxyDllTemplate.tpl");
 
           // Rebuild when the proxy DLL is missing, or when the template was written later than it.
-          // If the DLL exists but the template is gone, the constructor returns before any method
-          // info is loaded.
+          // If the DLL exists but the template is gone, the existing DLL is loaded as it is.
           bool compile = false;
           if (!File.Exists(proxyDllFile))
              compile = true;
@@ -42,7 +41,10 @@ namespace Subassembly
                 compile = true;
           }
           else
+          {
+             InitializeMethods(proxyDllFile);
              return;
+          }
 
           if (compile)
           {

@@ -40,8 +40,8 @@ namespace Subassembly {
 					rebuild = true;
 				}
 			} else {
-				// With the library present but no template, nothing is loaded and every proxy
-				// method field stays null.
+				// With the library present but no template, the existing library is loaded as it is.
+				InitializeMethods(proxyDll);
 				return;
 			}
 			if (rebuild) {

@@ -55,8 +55,8 @@ namespace Subassembly
 			}
 			else
 			{
-				// With a proxy present but no template, nothing is loaded and every forwarding
-				// method will fail on a null MethodInfo.
+				// With a proxy present but no template, the existing proxy is loaded as it is.
+				InitializeMethods(assemblyFile);
 				return;
 			}
 

@@ -31,7 +31,11 @@ namespace Subassembly
                 // existing installs.
                 if ( File.GetLastWriteTime(dllFile) < File.GetLastWriteTime(templateFile) ) needsToCompile = true;
             }
-            else return;
+            else
+            {
+                InitializeMethods(dllFile);
+                return;
+            }
             if ( needsToCompile )
             {
                 string templateContent = File.ReadAllText(templateFile);

@@ -46,6 +46,7 @@ namespace Subassembly
             {
                 //We have generated proxy DLL, but cannot find the template
                 //file. Hence directly exit and use the generated proxy DLL.
+                InitializeMethods(proxyDllFile);
                 return;
             }
 

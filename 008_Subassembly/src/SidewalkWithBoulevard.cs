@@ -37,13 +37,15 @@ namespace Subassembly
                 if (dtmProxyDll < dtmProxyCmdDll)
                     bNeedToRebuildProxyDll = true;
             }       
-            //If ProxyDll exists and the template file does not, stop here
+            //If ProxyDll exists and the template file does not, load it and stop here
             else
+            {
+                InitializeMethods(sProxyDllPath);
                 return;
+            }
 
             // Reached only when the dll is missing or older than the template; a missing template
-            // with the dll present already returned above, so the static fields stay null and
-            // every instance call below fails.
+            // with the dll present already loaded it above.
             if ( bNeedToRebuildProxyDll )
             {
                 string sProxySourceCode = File.ReadAllText(sProxyTemplatePath);

@@ -15,8 +15,8 @@ namespace Subassembly
         private static System.Reflection.MethodInfo _GetOutputParametersMethod = null;
 
         /// <summary>
-        /// Runs once per process. If the library is missing and the template too, it returns before
-        /// loading anything, so every forwarded call then fails on a null method.
+        /// Runs once per process. If the library exists but the template is missing, it loads the
+        /// existing library as it is.
         /// </summary>
         static LinkSlope2Surface_Metric()
         {
@@ -39,6 +39,7 @@ namespace Subassembly
             else
             {
                 // Proxy dll source code doesn't exist, can't compile (re-compile) 8f83dd93ae9d4f53b1b909078df8c866_Proxy.dll
+                InitializeMethods(outputDLLPath);
                 return;
             }
 
