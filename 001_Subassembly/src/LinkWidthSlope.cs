@@ -119,9 +119,10 @@ namespace Subassembly {
                 CompilerResults results = provider.CompileAssemblyFromSource(parameters, sourceCodes);
                 if (results.Errors.HasErrors)
                 {
-                    // Errors.ToString() yields the collection's type name, not the individual
-                    // compiler messages.
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    System.Text.StringBuilder errors = new System.Text.StringBuilder();
+                    foreach (CompilerError error in results.Errors)
+                        errors.AppendLine(error.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + errors.ToString());
                 }
             }
         }

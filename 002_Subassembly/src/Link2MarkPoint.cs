@@ -117,7 +117,12 @@ namespace Subassembly
           {
              CompilerResults cpmplilerResults = csharpCompiler.CompileAssemblyFromSource(csharpParams, sourceCodes);
              if (cpmplilerResults.Errors.HasErrors)
-                throw new ApplicationException("Failed to compile assembly from source!" + cpmplilerResults.Errors.ToString());
+             {
+                System.Text.StringBuilder errors = new System.Text.StringBuilder();
+                foreach (CompilerError error in cpmplilerResults.Errors)
+                   errors.AppendLine(error.ToString());
+                throw new ApplicationException("Failed to compile assembly from source!" + errors.ToString());
+             }
           }
        }
        #endregion

@@ -114,7 +114,10 @@ namespace Subassembly
 				CompilerResults results = provider.CompileAssemblyFromSource(compilerParameters, sourceCodes);
 				if (results.Errors.HasErrors)
 				{
-					throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+					System.Text.StringBuilder errors = new System.Text.StringBuilder();
+					foreach (CompilerError error in results.Errors)
+						errors.AppendLine(error.ToString());
+					throw new ApplicationException("Failed to compile assembly from source!" + errors.ToString());
 				}
 			}
 		}

@@ -116,7 +116,10 @@ namespace Subassembly
         {
           // This escapes the static constructor, so the type becomes unusable for the rest of the
           // process.
-          throw new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+          System.Text.StringBuilder errors = new System.Text.StringBuilder();
+          foreach (System.CodeDom.Compiler.CompilerError error in cr.Errors)
+            errors.AppendLine(error.ToString());
+          throw new System.ApplicationException("Failed to compile assembly from source!" + errors.ToString());
         }
       }
     }

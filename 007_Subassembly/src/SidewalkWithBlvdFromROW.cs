@@ -120,7 +120,10 @@ namespace Subassembly
                 {
                     // The message carries the compiler's error collection, so the cause of a
                     // failed build shows up.
-                    throw new ApplicationException( "Failed to compile assembly from source!" + cr.Errors.ToString());
+                    System.Text.StringBuilder errors = new System.Text.StringBuilder();
+                    foreach (System.CodeDom.Compiler.CompilerError error in cr.Errors)
+                        errors.AppendLine(error.ToString());
+                    throw new ApplicationException( "Failed to compile assembly from source!" + errors.ToString());
                 }
             }
         }

@@ -111,7 +111,10 @@ namespace Subassembly
                     // Thrown inside the static constructor, so it reaches callers as a
                     // TypeInitializationException and the type stays unusable for the rest of the
                     // process.
-                    throw new ApplicationException("Failed to compile assembly from source!" + compileResult.Errors.ToString());
+                    System.Text.StringBuilder errors = new System.Text.StringBuilder();
+                    foreach (CompilerError error in compileResult.Errors)
+                        errors.AppendLine(error.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + errors.ToString());
                 }
             }
         }                
