@@ -94,12 +94,13 @@ namespace Subassembly {
                 _GetInputParametersMethod = type.GetMethod("GetInputParameters");
                 _GetOutputParametersMethod = type.GetMethod("GetOutputParameters");
 
-                // Any load, lookup or construction failure is swallowed, leaving the fields null
-                // and deferring the error to the first pass-through call.
+                // Any load, lookup or construction failure is thrown on, so the type initializer
+                // fails with it as the cause.
                 _subassemblyProxy = Activator.CreateInstance(type);
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

@@ -81,8 +81,8 @@ namespace Subassembly
        #region Initialize Methods
        private static void InitializeMethods(string dllFile)
        {
-          // Any load or reflection failure is swallowed and leaves the method fields null. Calls
-          // made after that fail with NullReferenceException instead of reporting the load error.
+          // Any load or reflection failure is thrown on, so the type initializer fails with the
+          // load error as its cause.
           try
           {
              Assembly asRef = Assembly.LoadFrom(dllFile);
@@ -101,7 +101,9 @@ namespace Subassembly
              _subassemblyProxy = Activator.CreateInstance(type);
           }
           catch (Exception)
-          {}
+          {
+             throw;
+          }
        }
        #endregion
 

@@ -66,8 +66,8 @@ namespace Subassembly {
 		private static void InitializeMethods(string dllFile) {
 			try {
 				Assembly proxyAssembly = Assembly.LoadFrom(dllFile);
-				// The type name is fixed and does not use the substituted class name; throwing
-				// here is caught below.
+				// The type name is fixed and does not use the substituted class name; a missing
+				// type throws here, and the catch below throws it on.
 				Type proxyType = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.GeneralCurb", true);
 				_DrawMethod = proxyType.GetMethod("Draw");
 				_GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
@@ -75,6 +75,7 @@ namespace Subassembly {
 				_GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
 				_subassemblyProxy = Activator.CreateInstance(proxyType);
 			} catch (Exception) {
+				throw;
 			}
 		}
 
@@ -98,7 +99,6 @@ namespace Subassembly {
 		}
 
 		public void Draw() {
-			// Fails with a NullReferenceException when loading did not complete.
 			_DrawMethod.Invoke(_subassemblyProxy, null);
 		}
 

@@ -87,8 +87,8 @@ namespace Subassembly
 
 		private static void InitializeMethods(string dllFile)
 		{
-			// Any load or lookup failure is swallowed, leaving the fields null; later calls then
-			// throw instead of the static constructor.
+			// Any load or lookup failure is thrown on, so the static constructor fails with it as
+			// the cause.
 			try
 			{
 				Assembly assembly = Assembly.LoadFrom(dllFile);
@@ -99,7 +99,7 @@ namespace Subassembly
 				_GetOutputParametersMethod = subassemblyType.GetMethod("GetOutputParameters");
 				_subassemblyProxy = Activator.CreateInstance(subassemblyType);
 			}
-			catch (Exception) { }
+			catch (Exception) { throw; }
 		}
 
 		private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)

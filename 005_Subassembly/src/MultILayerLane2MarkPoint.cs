@@ -62,8 +62,8 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any load or reflection failure is swallowed, leaving the method fields and the
-            // instance null.
+            // Any load or reflection failure is thrown on, so the type initializer fails with it
+            // as the cause.
             try
             {
                 Assembly assembly = Assembly.LoadFrom(dllFile);
@@ -79,6 +79,7 @@ namespace Subassembly
             }
             catch(Exception)
             {
+                throw;
             }
         }
 

@@ -98,9 +98,9 @@ namespace Subassembly
       }
       catch (System.Exception)
       {
-        // Any load or lookup failure is swallowed, leaving the cached members null; later
-        // forwarding calls then fail at invocation rather than here.
-        return;
+        // Any load or lookup failure is thrown on, so the type initializer fails with it as the
+        // cause.
+        throw;
       }
     }
 

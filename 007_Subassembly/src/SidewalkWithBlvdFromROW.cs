@@ -101,6 +101,7 @@ namespace Subassembly
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

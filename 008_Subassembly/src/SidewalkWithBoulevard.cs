@@ -76,8 +76,8 @@ namespace Subassembly
         
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed here, so the first Draw or Get
-            // call is where it surfaces.
+            // Any load, lookup or construction failure is thrown on here, so the type initializer
+            // fails with it as the cause.
             try
             {
                 Assembly assembly = Assembly.LoadFrom(dllFile);
@@ -89,12 +89,12 @@ namespace Subassembly
                 _GetInputParametersMethod = modelerSubassemblyClass.GetMethod("GetInputParameters");
                 _GetOutputParametersMethod = modelerSubassemblyClass.GetMethod("GetOutputParameters");
      
-                // Created last, so a missing type leaves every field null; a missing method name
-                // leaves only that MethodInfo null.
+                // Created last; a missing method name leaves only that MethodInfo null.
                 _subassemblyProxy = Activator.CreateInstance(modelerSubassemblyClass);
             }
             catch (Exception)
             {
+                throw;
             }
         }
         

@@ -70,7 +70,7 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any load or lookup failure is swallowed, leaving some or all static fields null.
+            // Any load or lookup failure is thrown on, so the static constructor fails with it.
             try
             {
                 var assembly = System.Reflection.Assembly.LoadFrom(dllFile);
@@ -85,12 +85,12 @@ namespace Subassembly
             }
             catch (System.Exception)
             {
-                // Skip
+                throw;
             }
         }
 
         /// <summary>
-        /// Throws if initialization did not complete, since the method info or instance stays null.
+        /// Throws if the method info stays null, as it does when the type lacks the method.
         /// </summary>
         public void Draw()
         {
