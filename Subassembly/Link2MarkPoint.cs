@@ -23,19 +23,19 @@ namespace Subassembly
           // compile the subassembly code files and intialize all the method info.
           string proxyDllFileFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
           string proxyDllFile = Path.Combine(proxyDllFileFolder, "a54656660e51426bafc71548526e4452_Proxy.dll");
-          string templateDllFileFolfer = Path.GetDirectoryName(Application.ExecutablePath);
+          string templateFileFolder = Path.GetDirectoryName(Application.ExecutablePath);
 
-          string templateDllFile = Path.Combine(templateDllFileFolfer, "ProxyDllTemplate.tpl");
+          string templateFile = Path.Combine(templateFileFolder, "ProxyDllTemplate.tpl");
 
           // Rebuild when the proxy DLL is missing, or when the template was written later than it.
           // If the DLL exists but the template is gone, the existing DLL is loaded as it is.
           bool compile = false;
           if (!File.Exists(proxyDllFile))
              compile = true;
-          else if (File.Exists(templateDllFile))
+          else if (File.Exists(templateFile))
           {
              DateTime proxyModifyTime = File.GetLastWriteTime(proxyDllFile);
-             DateTime templateModifyTime = File.GetLastWriteTime(templateDllFile);
+             DateTime templateModifyTime = File.GetLastWriteTime(templateFile);
 
              if(proxyModifyTime < templateModifyTime)
                 compile = true;
@@ -48,7 +48,7 @@ namespace Subassembly
 
           if (compile)
           {
-             string sourceFileContent = File.ReadAllText(templateDllFile);
+             string sourceFileContent = File.ReadAllText(templateFile);
 
              // Replace the class name and other strings in the template code file with actual value
              string sourceCode = sourceFileContent.Replace("%SubassemblyClassName_Proxy%", "Link2MarkPoint");
@@ -117,11 +117,11 @@ namespace Subassembly
 
           using (CSharpCodeProvider csharpCompiler = new CSharpCodeProvider())
           {
-             CompilerResults cpmplilerResults = csharpCompiler.CompileAssemblyFromSource(csharpParams, sourceCodes);
-             if (cpmplilerResults.Errors.HasErrors)
+             CompilerResults compilerResults = csharpCompiler.CompileAssemblyFromSource(csharpParams, sourceCodes);
+             if (compilerResults.Errors.HasErrors)
              {
                 System.Text.StringBuilder errors = new System.Text.StringBuilder();
-                foreach (CompilerError error in cpmplilerResults.Errors)
+                foreach (CompilerError error in compilerResults.Errors)
                    errors.AppendLine(error.ToString());
                 throw new ApplicationException("Failed to compile assembly from source!" + errors.ToString());
              }

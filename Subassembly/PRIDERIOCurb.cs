@@ -65,9 +65,9 @@ namespace Subassembly
         sourceCodes = sourceCodes.Replace("%Version_Proxy%", "11.0.659.0");
 
         string winformsDll = "System.Windows.Forms.dll";
-        string cshapDll = "Microsoft.CSharp.dll";
+        string csharpDll = "Microsoft.CSharp.dll";
         string systemDll = "System.dll";
-        string[] assembliesReferenced = new string[] { winformsDll, cshapDll, systemDll };
+        string[] assembliesReferenced = new string[] { winformsDll, csharpDll, systemDll };
 
         if (System.IO.File.Exists(dllFile))
         {

@@ -63,7 +63,7 @@ namespace Subassembly
                 string systemWindowsForms = "System.Windows.Forms.dll";
                 string csharplib = "Microsoft.CSharp.dll";
                 string systemDll = "System.dll";
-                string[] referencedAssembies = { systemWindowsForms, csharplib, systemDll };
+                string[] referencedAssemblies = { systemWindowsForms, csharplib, systemDll };
                 
                 //Delete the file if it exsits.
                 if (File.Exists(proxyDllFile))
@@ -74,7 +74,7 @@ namespace Subassembly
                 }
 
                 //Create the proxy DLL.
-                CompileCodes(proxyCodeContent, referencedAssembies, proxyDllFile);
+                CompileCodes(proxyCodeContent, referencedAssemblies, proxyDllFile);
             }
 
             //Initialize all methods.

@@ -31,10 +31,10 @@ namespace Subassembly
             else if (File.Exists(sProxyTemplatePath))
             {
                 DateTime dtmProxyDll = File.GetLastWriteTime(sProxyDllPath);
-                DateTime dtmProxyCmdDll = File.GetLastWriteTime(sProxyTemplatePath);
+                DateTime dtmProxyTemplate = File.GetLastWriteTime(sProxyTemplatePath);
                 // Last-write times are compared, so a template saved after the dll forces a
                 // rebuild; equal times keep the current dll.
-                if (dtmProxyDll < dtmProxyCmdDll)
+                if (dtmProxyDll < dtmProxyTemplate)
                     bNeedToRebuildProxyDll = true;
             }       
             //If ProxyDll exists and the template file does not, load it and stop here
