@@ -51,10 +51,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "LinkSlope2Surface_Metric");
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "8f83dd93ae9d4f53b1b909078df8c866");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "11.0.659.0");
-                string dllFile1 = "System.Windows.Forms.dll";
-                string dllFile2 = "Microsoft.CSharp.dll";
-                string dllFile3 = "System.dll";
-                string[] assembliesReferenced = new string[] { dllFile1 , dllFile2, dllFile3 };
+                string[] assembliesReferenced = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // The old library is deleted first so a failed compile leaves no stale library to
                 // load; the resulting exception escapes the static constructor and makes this type

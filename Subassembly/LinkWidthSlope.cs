@@ -56,14 +56,10 @@ namespace Subassembly {
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "760f4babd39547b9ad2e11399dc7c06f");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "11.0.659.0");
                     
-                    string assemblyFile1 = "System.Windows.Forms.dll";
-                    string assemblyFile2 = "Microsoft.CSharp.dll";
-                    string assemblyFile3 = "System.dll";
-                
                 string[] assembliesReferenced = new string[]{
-                    assemblyFile1,
-                    assemblyFile2,
-                    assemblyFile3
+                    "System.Windows.Forms.dll",
+                    "Microsoft.CSharp.dll",
+                    "System.dll"
                 };
 
                 // The old DLL is removed before compiling, so a failed compile leaves no DLL

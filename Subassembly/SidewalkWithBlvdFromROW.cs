@@ -115,8 +115,7 @@ namespace Subassembly
 
             using (Microsoft.CSharp.CSharpCodeProvider codeProvider = new Microsoft.CSharp.CSharpCodeProvider())
             {
-                System.CodeDom.Compiler.CompilerResults cr = null;
-                cr = codeProvider.CompileAssemblyFromSource(cp, sourceCodes);
+                System.CodeDom.Compiler.CompilerResults cr = codeProvider.CompileAssemblyFromSource(cp, sourceCodes);
                 if (cr.Errors.HasErrors)
                 {
                     // The message carries the compiler's error collection, so the cause of a
