@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.IO;
-using System.CodeDom;
 using System.CodeDom.Compiler;
 using Microsoft.CSharp;
 using System.Windows.Forms;

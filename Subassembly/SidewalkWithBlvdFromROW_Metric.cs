@@ -2,13 +2,9 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.CodeDom.Compiler;
-using CodeDomProvider = System.CodeDom.Compiler.CodeDomProvider;
-using CompilerErrorCollection = System.CodeDom.Compiler.CompilerErrorCollection;
 using CompilerParameters = System.CodeDom.Compiler.CompilerParameters;
 using CompilerResults = System.CodeDom.Compiler.CompilerResults;
 using CSharpCodeProvider = Microsoft.CSharp.CSharpCodeProvider;
-using Generic = System.Collections.Generic;
-using Specialized = System.Collections.Specialized;
 
 namespace Subassembly
 {
